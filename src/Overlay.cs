@@ -91,7 +91,7 @@ internal sealed class Overlay:Form
         // too. excluded records whether the exclusion call succeeded, and any other effect resets
         // affinity to none.
         excluded=app.effect==Effect.Lens&&Native.SetWindowDisplayAffinity(Handle,WDA_EXCLUDEFROMCAPTURE);if(app.effect!=Effect.Lens)Native.SetWindowDisplayAffinity(Handle,0);
-        bool interactive=app.mode==Mode.Ink||app.placing;
+        bool interactive=app.mode==Mode.Draw||app.placing;
         // GWL_EXSTYLE (-20): WS_EX_TRANSPARENT (0x20) is cleared only while inking or placing a
         // pin; otherwise clicks fall through to the windows below.
         var style=Native.GetWindowLong(Handle,-20);Native.SetWindowLong(Handle,-20,interactive?style&~0x20:style|0x20);
@@ -160,7 +160,7 @@ internal sealed class Overlay:Form
             // In interactive modes the background gets alpha 1. It is nearly invisible, but
             // layered windows pass clicks through fully transparent pixels, so this keeps the
             // whole monitor clickable.
-            g.Clear(app.mode==Mode.Ink||app.placing?Color.FromArgb(1,0,0,0):Color.Transparent);PaintMarks(g,true);
+            g.Clear(app.mode==Mode.Draw||app.placing?Color.FromArgb(1,0,0,0):Color.Transparent);PaintMarks(g,true);
             // CopyFromScreen can throw Win32Exception; the lens is then switched off instead of
             // failing on every frame.
             try { PaintFocus(g);} catch(System.ComponentModel.Win32Exception){app.effect=Effect.Off;app.status.Text="Lens unavailable on this display.";}
@@ -204,7 +204,7 @@ internal sealed class Overlay:Form
         Finish();origin=e.Location;
         // While placing, a click only pins the effect at its screen point.
         if(app.placing){app.pin=PointToScreen(e.Location);app.placing=false;app.Sync();return;}
-        if(app.mode!=Mode.Ink){return;}
+        if(app.mode!=Mode.Draw){return;}
         // Holding Ctrl makes any tool act as move.
         if(app.tool==Tool.move||(ModifierKeys&Keys.Control)!=0)
         {
