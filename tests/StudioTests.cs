@@ -272,7 +272,7 @@ public sealed class StudioTests:IDisposable
         using(var shot=new Bitmap(path))
         {
             Assert.Equal(Screen.FromControl(app).Bounds.Size,shot.Size);
-            Assert.Equal(app.ink.ToArgb(),shot.GetPixel(100,125).ToArgb());
+            Assert.Equal(app.items[0].color.ToArgb(),shot.GetPixel(100,125).ToArgb());
         }
     }
 
