@@ -45,9 +45,9 @@ internal static class Native
     public static float? lastPressure;
     public static float? Pressure()
     {
-        // Input source type 4 is a pen. Mouse and touch get null, so new marker strokes carry no
+        // Input source type 8 is a pen. Mouse and touch get null, so new marker strokes carry no
         // force list and running ones repeat their previous value.
-        Source src;if(!GetCurrentInputMessageSource(out src)||src.device!=4)return null;
+        Source src;if(!GetCurrentInputMessageSource(out src)||src.device!=8)return null;
         return lastPressure;
     }
     public static void PenEvent(uint id)
