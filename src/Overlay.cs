@@ -60,13 +60,13 @@ internal sealed class Overlay:Form
     /// 0x80000 (WS_EX_LAYERED) allows UpdateLayeredWindow, and 0x80 (WS_EX_TOOLWINDOW) keeps the
     /// overlay out of the Alt+Tab list.
     /// </summary>
-    protected override CreateParams CreateParams{get{var cp=base.CreateParams;cp.ExStyle|=0x80000|0x00080080;return cp;}}
+    protected override CreateParams CreateParams{get{var cp=base.CreateParams;cp.ExStyle|=0x80000|0x80;return cp;}}
     protected override bool ShowWithoutActivation=>true;
     protected override void OnShown(EventArgs e){base.OnShown(e);Sync();}
     protected override void Dispose(bool disposing){if(disposing)surface?.Dispose();base.Dispose(disposing);}
     protected override void WndProc(ref Message m)
     {
-        const int wmNcHitTest=0x84,wmMouseActivate=0x21,wmPointerUpdate=0x246,wmPointerDown=0x245;
+        const int wmNcHitTest=0x84,wmMouseActivate=0x21,wmPointerUpdate=0x245,wmPointerDown=0x246;
         // While the studio window is visible and no drag holds capture, hits over its bounds
         // return HTTRANSPARENT (-1) so the studio window gets the click. LParam holds signed
         // 16-bit screen coordinates, hence the short casts for monitors left of or above the
