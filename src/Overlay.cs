@@ -245,7 +245,7 @@ internal sealed class Overlay:Form
             if(drawing.B==p)return;
             // Freehand strokes append each point. Once a force list exists it grows with every
             // point, reusing the last value when no pen pressure is present.
-            if(drawing.tool==Tool.marker||drawing.tool==Tool.pen){drawing.pts.Add(p);if(drawing.force!=null)drawing.force.Add((float)(Native.Pressure()??drawing.force.Last()));}
+            if(drawing.tool==Tool.marker||drawing.tool==Tool.pen){drawing.pts.Add(p);if(drawing.force!=null)drawing.force.Add(Native.Pressure()??drawing.force.Last());}
             else if(drawing.pts.Count==1)drawing.pts.Add(p);else drawing.pts[1]=p;
         }
         else if(moving!=null)

@@ -311,7 +311,7 @@ namespace ScreenInk
 					// An index beyond the current screens falls back to screen 0 rather than
 					// failing.
 					m.display = d < 0 || d >= screens ? 0 : (int)d;
-					m.width = (int)Math.Round((double)Float(Get(e, "width")));
+					m.width = (int)Math.Round(Float(Get(e, "width")));
 					m.opacity = (int?)Get(e, "intensity") ?? 36;
 					if (m.width < 1 || m.width > 24 || m.opacity < 1 || m.opacity > 100)
 						throw new InvalidDataException();
