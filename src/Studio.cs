@@ -134,7 +134,7 @@ namespace ScreenInk
             Btn("↺", 266, 136, 34, 32, () => { spotSize = 100; dim = 63; zoom = 2; RefreshUI(); RenderAll(); });
 
             string[] icons = { "Pen", "Highlight", "Arrow", "Box", "Oval", "Text", "Image", "Move", "Erase" };
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < icons.Length; i++)
             {
                 Tool t = (Tool)i;
                 // Five buttons per row, 58 px apart, rows 43 px apart: i = 7 gives column 2, row
@@ -145,7 +145,7 @@ namespace ScreenInk
                 tools.Add(b);
             }
             Btn("Delete", 244, 222, 55, 39, () => Remove(selected));
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < colors.Length; i++)
             {
                 Color c = colors[i];
                 Button b = Btn("", 13 + 36 * i, 275, 28, 28, () =>
@@ -272,8 +272,8 @@ namespace ScreenInk
         void RefreshUI()
         {
             updating = true;
-            for (int i = 0; i < 3; i++) SetButton(modes[i], i == (int)mode);
-            for (int i = 0; i < 9; i++) SetButton(tools[i], i == (int)tool);
+            for (int i = 0; i < modes.Count; i++) SetButton(modes[i], i == (int)mode);
+            for (int i = 0; i < tools.Count; i++) SetButton(tools[i], i == (int)tool);
             foreach (Button b in swatches) { b.FlatAppearance.BorderSize = b.BackColor.ToArgb() == ink.ToArgb() ? 3 : 0; b.FlatAppearance.BorderColor = mint; }
             SetButton(spot, effect == Effect.Spotlight); SetButton(lens, effect == Effect.Lens);
             // Shows the spot size as a percentage with Spotlight on, otherwise the zoom, e.g. 2
@@ -402,8 +402,7 @@ namespace ScreenInk
         /// </summary>
         void Screenshot()
         {
-            Screen current = Screen.FromControl(this);
-            Rectangle area = current.Bounds;
+            Rectangle area = Screen.FromControl(this).Bounds;
             Overlay board = boards.FirstOrDefault(b => b.Bounds == area);
             if (board == null) return;
             RunDialog(() =>
